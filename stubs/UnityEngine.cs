@@ -70,7 +70,7 @@ namespace UnityEngine
                 IRemappable remappable => remappable.Remap(Map),
                 Array array => CopyArray(array, Map),
                 string => value,
-                _ when value.GetType().Assembly == typeof(Object).Assembly && value.GetType().IsSerializable &&
+                _ when value.GetType().Assembly == typeof(Object).Assembly && value.GetType().IsDefined(typeof(SerializableAttribute), false) &&
                        value is not Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase => s_MemberwiseClone.Invoke(value, null),
                 _ => value,
             };
