@@ -81,7 +81,7 @@ public class IDManager : MonoBehaviour
         var shelf = ScriptableObject.CreateInstance<DisplaySO>();
         (shelf.name, shelf.ID, shelf.LocalizedName, shelf.Cost, shelf.BoxSize) = ("SingleShelf", 1, "Single Shelf", 95f, new Vector3(1.1f, 0.3f, 0.6f));
         (shelf.DisplayType, shelf.DisplaySubType, shelf.IsMainFurniture, shelf.AtlasIndex) = (DisplayType.Display, DisplaySubType.Shelves, true, 2);
-        shelf.FurnitureIcon = Icon(new Color(0.5f, 0.5f, 0.55f));
+        shelf.FurnitureIcon = Icon("SingleShelf", new Color(0.5f, 0.5f, 0.55f));
         shelf.FurniturePrefab = BuildShelf(assets.transform);
         var counter = ScriptableObject.CreateInstance<global::FurnitureSO>();
         (counter.name, counter.ID, counter.LocalizedName, counter.Cost) = ("Checkout", 2, "Checkout Counter", 300f);
@@ -105,7 +105,7 @@ public class IDManager : MonoBehaviour
         var product = ScriptableObject.CreateInstance<global::ProductSO>();
         (product.ID, product.name) = (id, name);
         product.ProductPrefab = Box(assets, name, new Vector3(0, size.y / 2, 0), size);
-        product.ProductIcon = Icon(new Color(0.2f * id, 0.6f, 0.3f));
+        product.ProductIcon = Icon(name, new Color(0.2f * id, 0.6f, 0.3f));
         var step = yaw == 0f ? size : new Vector3(size.z, size.y, size.x);
         product.GridLayoutInStorage = new GridLayout3D.GridLayout
         {
@@ -118,11 +118,13 @@ public class IDManager : MonoBehaviour
         return product;
     }
 
-    private static Sprite Icon(Color color)
+    private static Sprite Icon(string name, Color color)
     {
-        var texture = new Texture2D(32, 32, TextureFormat.RGBA32, false);
+        var texture = new Texture2D(32, 32, TextureFormat.RGBA32, false) { name = name + " Icon" };
         texture.SetPixels(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Repeat(color, 32 * 32)));
-        return Sprite.Create(texture, new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f));
+        var sprite = Sprite.Create(texture, new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f));
+        sprite.name = texture.name;
+        return sprite;
     }
 
     /// <summary>A root holding a cube of the given size at the given place, without a collider.</summary>
