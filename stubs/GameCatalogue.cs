@@ -244,7 +244,7 @@ public class FurnitureBoxData
     public int FurnitureID;
 }
 
-/// <summary>A box holding a furniture: its icon is on a renderer and on a UI image.</summary>
+/// <summary>A box holding a furniture: its icon is on a UI image and, as an override of its material's texture, on a renderer.</summary>
 public class FurnitureBox : MonoBehaviour
 {
     public FurnitureBoxData m_Data = new();
@@ -261,7 +261,10 @@ public class FurnitureBox : MonoBehaviour
     {
         var icon = IDManager.s_Instance.FurnitureSO(m_Data.FurnitureID)?.FurnitureIcon;
         if (m_ShelfIconImage != null) m_ShelfIconImage.sprite = icon;
-        if (m_ProductIconImage != null && icon != null) m_ProductIconImage.material.SetTexture("_BaseMap", icon.texture);
+        if (m_ProductIconImage == null || icon == null) return;
+        var block = new MaterialPropertyBlock();
+        block.SetTexture("_BaseMap", icon.texture);
+        m_ProductIconImage.SetPropertyBlock(block);
     }
 
     public void Start() => SetupDisplay();

@@ -317,7 +317,12 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
     }
 
-    public class MaterialPropertyBlock { }
+    public class MaterialPropertyBlock
+    {
+        /// <summary>Per-renderer overrides of material values, as the game's UI sets them.</summary>
+        internal readonly Dictionary<string, object> m_Values = [];
+        internal void SetTexture(string name, Texture value) => m_Values[name] = value;
+    }
 
     public class Mesh : Object
     {
