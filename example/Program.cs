@@ -3,9 +3,9 @@
  * settings, and calls Load) and the game's part (starts the catalogue, shows the shop entry and a
  * furniture box, places a pallet and a shelf through the network pool, stocks and labels slots,
  * runs a clerk's restock checks, coroutines and searches) on the stand-ins, printing each step.
- * The current folder is the game folder. Afterwards it runs itself once more, up to the placing, in a
- * second game folder whose settings file sets SlotColumns = 9, turns the large slot pallet off and
- * DebugLogging on.
+ * The current folder is the game folder. Afterwards it runs itself again in other game folders:
+ * up to the placing with SlotColumns = 3, and only the load with SlotColumns = 9 (out of range), both
+ * with the large slot pallet off and DebugLogging on.
  */
 using System;
 using System.Diagnostics;
@@ -25,8 +25,9 @@ internal static class Program
         Step("1 Load (settings file " + Path.Combine("BepInEx", "config", Plugin.PLUGIN_GUID + ".cfg") + ")");
         var plugin = new Plugin();
         plugin.Load();
-        Console.WriteLine($"SlotColumns={Plugin.SlotColumns.Value} SlotRows={Plugin.SlotRows.Value} MaxStackHeight={Plugin.MaxStackHeight.Value} " +
+        Console.WriteLine($"Settings: SlotColumns={Plugin.SlotColumns.Value} SlotRows={Plugin.SlotRows.Value} MaxStackHeight={Plugin.MaxStackHeight.Value} " +
             $"MaxProductsPerSlot={Plugin.MaxProductsPerSlot.Value} LargeEnabled={Plugin.LargeEnabled.Value} DebugLogging={Plugin.DebugLogging.Value}");
+        if (args.Length > 0 && args[0] == "load") return;
 
         Step("2 Game start: IDManager.Awake");
         var manager = new GameObject("IDManager").AddComponent<IDManager>();
@@ -114,19 +115,24 @@ internal static class Program
         full = stocked.Full;
         Console.WriteLine($"Full asked twice with DebugLogging on (traced once): {full}");
 
-        if (args.Length == 0) RunAgain();
+        if (args.Length > 0) return;
+        RunAgain("SlotColumns = 3", "place");
+        RunAgain("SlotColumns = 9", "load");
     }
 
-    /// <summary>Starts this program again in a second game folder with its own settings file.</summary>
-    private static void RunAgain()
+    /// <summary>
+    /// Starts this program again, up to the placing or only the load, in another game folder whose
+    /// settings file holds the columns line, turns the large slot pallet off and DebugLogging on.
+    /// </summary>
+    private static void RunAgain(string columns, string until)
     {
-        var folder = Path.Combine(Path.GetTempPath(), "PalletDisplayExample");
+        var folder = Path.Combine(Path.GetTempPath(), "PalletDisplayExample-" + until);
         var config = Path.Combine(folder, "BepInEx", "config");
         Directory.CreateDirectory(config);
         File.WriteAllText(Path.Combine(config, Plugin.PLUGIN_GUID + ".cfg"),
-            "[Layout]\nSlotColumns = 9\n\n[Large Slot Pallet]\nEnabled = false\n\n[Debug]\nDebugLogging = true\n");
-        Step("Again in " + folder + " with SlotColumns = 9, Large Slot Pallet Enabled = false, DebugLogging = true");
-        using var again = Process.Start(new ProcessStartInfo(Environment.ProcessPath, "again") { WorkingDirectory = folder });
+            $"[Layout]\n{columns}\n\n[Large Slot Pallet]\nEnabled = false\n\n[Debug]\nDebugLogging = true\n");
+        Step($"Again in {folder} with {columns}, Large Slot Pallet Enabled = false, DebugLogging = true, until {until}");
+        using var again = Process.Start(new ProcessStartInfo(Environment.ProcessPath, until) { WorkingDirectory = folder });
         again.WaitForExit();
     }
 
