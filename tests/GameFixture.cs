@@ -16,6 +16,7 @@ using Xunit;
 /// </summary>
 public sealed class GameFixture
 {
+    public const string Pallet = "PalletDisplay_1default", Large = "PalletDisplayLargeSlot_1default", Shelf = "SingleShelf_1default";
     private readonly StringWriter m_Console = new();
 
     public GameFixture()

@@ -4,18 +4,15 @@ using System.Linq;
 using HarmonyLib;
 using PalletDisplay;
 using Photon.Pun;
-using SupermarketSimulator.Clerk;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.UI;
 using Xunit;
-using SlotList = Il2CppSystem.Collections.Generic.List<DisplaySlot>;
 
 /// <summary>One test per job of the plug-in, then the rules and error paths they rest on.</summary>
 [Collection("Game")]
 public class JobTests
 {
-    private const string Pallet = "PalletDisplay_1default", Large = "PalletDisplayLargeSlot_1default", Shelf = "SingleShelf_1default";
     private readonly GameFixture f;
 
     public JobTests(GameFixture fixture) => f = fixture;
@@ -122,12 +119,12 @@ public class JobTests
     public void Pool_ClonesThePalletTemplateForItsPath()
     {
         var rotation = Quaternion.Euler(0, 90, 0);
-        var go = PhotonNetwork.PrefabPool.Instantiate("Furnitures/" + Pallet, new Vector3(5, 0, 1), rotation);
-        Assert.Equal((Pallet, false, 2090), (go.name, go.activeSelf, go.GetComponent<Display>().m_ID));
+        var go = PhotonNetwork.PrefabPool.Instantiate("Furnitures/" + GameFixture.Pallet, new Vector3(5, 0, 1), rotation);
+        Assert.Equal((GameFixture.Pallet, false, 2090), (go.name, go.activeSelf, go.GetComponent<Display>().m_ID));
         Near(new Vector3(5, 0, 1), go.transform.position);
         Near(new Vector3(5, 0.144f, 1.45f), go.GetComponent<Display>().m_DisplaySlots[0].transform.position);
-        Assert.Equal(2, PhotonNetwork.PrefabPool.Instantiate("Furnitures/" + Large, Vector3.zero, rotation).GetComponent<Display>().m_ID);
-        Assert.Equal(1, PhotonNetwork.PrefabPool.Instantiate("Furnitures/" + Shelf, Vector3.zero, rotation).GetComponent<Display>().m_ID);
+        Assert.Equal(2, PhotonNetwork.PrefabPool.Instantiate("Furnitures/" + GameFixture.Large, Vector3.zero, rotation).GetComponent<Display>().m_ID);
+        Assert.Equal(1, PhotonNetwork.PrefabPool.Instantiate("Furnitures/" + GameFixture.Shelf, Vector3.zero, rotation).GetComponent<Display>().m_ID);
         Assert.Null(PhotonNetwork.PrefabPool.Instantiate("Furnitures/Unknown", Vector3.zero, rotation));
     }
 }

@@ -9,7 +9,6 @@ using SlotList = Il2CppSystem.Collections.Generic.List<DisplaySlot>;
 [Collection("Game")]
 public class SlotTests
 {
-    private const string Pallet = "PalletDisplay_1default", Large = "PalletDisplayLargeSlot_1default", Shelf = "SingleShelf_1default";
     private readonly GameFixture f;
 
     public SlotTests(GameFixture fixture) => f = fixture;
@@ -31,7 +30,7 @@ public class SlotTests
     [Fact]
     public void Capacity_PalletSlotAnswersFromItsGridAndShelfSlotFromTheGame()
     {
-        var (pallet, shelf) = (f.Place(Pallet)[0], f.Place(Shelf)[0]);
+        var (pallet, shelf) = (f.Place(GameFixture.Pallet)[0], f.Place(GameFixture.Shelf)[0]);
         pallet.SpawnProduct(1, 12);
         shelf.SpawnProduct(1, 40);
         Assert.Equal((12, false, true, true), (pallet.ProductCount, pallet.Full, pallet.CanRestockWith(1), pallet.IsSlotRequiredFill()));
@@ -44,18 +43,18 @@ public class SlotTests
     [Fact]
     public void Capacity_MeasuresTheTurnedModelAndTrimsLayersFirst()
     {
-        var (pallet, large) = (f.Place(Pallet)[1], f.Place(Large)[0]);
+        var (pallet, large) = (f.Place(GameFixture.Pallet)[1], f.Place(GameFixture.Large)[0]);
         // 14 x 9 x 8 soup cans fit on the large slot; 500 at most leaves 3 layers.
         Assert.Equal(378, PalletLayout.Capacity(large, f.Soup));
         // The water pack is stored turned a quarter: 1 x 2 x 3 instead of 1 x 3 x 3.
         Assert.Equal(6, PalletLayout.Capacity(pallet, f.Water));
-        Assert.Equal(0, PalletLayout.Capacity(f.Place(Shelf)[0], f.Soup));
+        Assert.Equal(0, PalletLayout.Capacity(f.Place(GameFixture.Shelf)[0], f.Soup));
     }
 
     [Fact]
     public void Placement_UnitsStandAtThePalletGridLayerByLayer()
     {
-        var (pallet, shelf) = (f.Place(Pallet)[0], f.Place(Shelf)[0]);
+        var (pallet, shelf) = (f.Place(GameFixture.Pallet)[0], f.Place(GameFixture.Shelf)[0]);
         pallet.SpawnProduct(1, 20);
         shelf.SpawnProduct(1, 5);
         var units = pallet.transform.Find("Products");
@@ -71,8 +70,8 @@ public class SlotTests
     [Fact]
     public void Restocking_SeesThePalletCapacityWhileItRunsAndTheGameCountAfter()
     {
-        var slots = f.Place(Pallet);
-        var (stocked, labelled, shelf) = (slots[0], slots[1], f.Place(Shelf)[0]);
+        var slots = f.Place(GameFixture.Pallet);
+        var (stocked, labelled, shelf) = (slots[0], slots[1], f.Place(GameFixture.Shelf)[0]);
         stocked.SpawnProduct(1, 20);
         labelled.SetLabel(2);
         shelf.SpawnProduct(2, 64);
@@ -93,8 +92,8 @@ public class SlotTests
     [Fact]
     public void Search_GainsPalletSlotsWithRoomOnce()
     {
-        var slots = f.Place(Pallet);
-        var (room, labelled, full, shelf) = (slots[0], slots[1], slots[2], f.Place(Shelf)[0]);
+        var slots = f.Place(GameFixture.Pallet);
+        var (room, labelled, full, shelf) = (slots[0], slots[1], slots[2], f.Place(GameFixture.Shelf)[0]);
         room.SpawnProduct(3, 5);
         labelled.SetLabel(3);
         full.SpawnProduct(3, 6);
@@ -122,7 +121,7 @@ public class SlotTests
     [Fact]
     public void LabelIcon_ShowsStockedElseLabelledProductElseHides()
     {
-        var slot = f.Place(Pallet)[0];
+        var slot = f.Place(GameFixture.Pallet)[0];
         var icon = slot.transform.Find("PalletLabelIcon").GetComponent<Renderer>();
         slot.SetLabel(2);
         Assert.Equal((true, f.Soup.ProductIcon.texture), (icon.enabled, icon.sharedMaterial.GetTexture("_BaseMap")));
@@ -144,7 +143,7 @@ public class SlotTests
         Assert.Contains("Furniture 1: 'SingleShelf' type=DisplaySO sub=Shelves main=True", f.AwakeLog);
         Assert.Contains("  DisplaySlot_0 pos=(0.00, 0.10, 0.00)", f.AwakeLog);
         Assert.Contains("Renderer 'WeightIcon' enabled=True", f.AwakeLog);
-        var slot = f.Place(Pallet)[3];
+        var slot = f.Place(GameFixture.Pallet)[3];
         slot.SpawnProduct(2, 4);
         var mark = f.Log.Length;
         _ = slot.Full;
