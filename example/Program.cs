@@ -115,7 +115,6 @@ internal static class Program
         full = stocked.Full;
         Console.WriteLine($"Full asked twice with DebugLogging on (traced once): {full}");
 
-        if (args.Length > 0) return;
         RunAgain("SlotColumns = 3", "place");
         RunAgain("SlotColumns = 9", "load");
     }

@@ -54,8 +54,8 @@ public class Restocker : MonoBehaviour
         public override bool MoveNext()
         {
             var slot = __4__this.m_TargetDisplaySlot;
-            if (slot?.SlotProduct is not { } product || slot.ProductCount >= product.GridLayoutInStorage.productCount) return Done();
-            slot.AddProduct(product.ID);
+            if (!RestockRules.IsAvailable(slot)) return Done();
+            slot.AddProduct(slot.SlotProduct.ID);
             __1__state = 1;
             return true;
         }
