@@ -429,13 +429,13 @@ internal static class PalletFactory
                 }
             }
 
-            var labelTransform = slot.GetComponentInChildren<Label>(true);
-            if (labelTransform != null)
+            var label = slot.GetComponentInChildren<Label>(true);
+            if (label != null)
             {
                 // The label and the tag share the slot's x and sit side by side, 0.07 below the
                 // slot base. Their z of 0.405 from the centre lies 0.005 past the pallet's half
                 // depth of 0.4, on the label side.
-                labelTransform.transform.position =
+                label.transform.position =
                     new Vector3(x + front * 0.03f, slotBaseY - 0.07f, centerZ + front * 0.405f);
             }
 
@@ -496,7 +496,7 @@ internal static class PalletFactory
             // separately below.
             var rot = Quaternion.Euler(0, front > 0 ? -90f : 90f, 0);
             // With an even column count the signs are centred; otherwise they are shifted along x.
-            var signX = columns % 2 == 0 ? centerX : centerX - front * 0.42000002f;
+            var signX = columns % 2 == 0 ? centerX : centerX - front * 0.42f;
             for (var i = 0; i < sales.childCount; i++)
             {
                 var sign = sales.GetChild(i);
@@ -526,7 +526,7 @@ internal static class PalletFactory
 
         // Placing preview colliders already given the full box are recorded here, so the body
         // collider pass leaves them alone.
-        var placingRemoved = new HashSet<nint>();
+        var placingParts = new HashSet<nint>();
         if (placingMode != null)
         {
             var placingTransform = placingMode.transform;
@@ -543,7 +543,7 @@ internal static class PalletFactory
             {
                 box.center = placingTransform.InverseTransformPoint(boundsCenter);
                 box.size = LocalSize(placingTransform, placingSize);
-                placingRemoved.Add(box.Pointer);
+                placingParts.Add(box.Pointer);
             }
         }
 
@@ -558,13 +558,13 @@ internal static class PalletFactory
         }
 
         // The remaining shelf colliders become the pallet's body.
-        var baseBoxCenter = new Vector3(centerX, baseY + 0.072f, centerZ);
+        var baseBoxCenter = new Vector3(centerX, baseY + PalletHeight / 2, centerZ);
         var baseSize = new Vector3(PalletWidth, PalletHeight, PalletDepth);
         foreach (var c in go.GetComponentsInChildren<Collider>(true))
         {
             // Triggers are also left unchanged; non-trigger colliders that are neither boxes nor
             // mesh colliders keep their shape.
-            if (slotParts.Contains(c.Pointer) || placingRemoved.Contains(c.Pointer) || c.isTrigger)
+            if (slotParts.Contains(c.Pointer) || placingParts.Contains(c.Pointer) || c.isTrigger)
             {
                 continue;
             }
@@ -741,9 +741,9 @@ internal static class PalletFactory
             go.transform.SetParent(model.transform, false);
             go.transform.localPosition = center;
             go.transform.localScale = size;
-            var filter = go.GetComponent<MeshRenderer>();
-            filter.sharedMaterial = mat;
-            renderers.Add(filter);
+            var renderer = go.GetComponent<MeshRenderer>();
+            renderer.sharedMaterial = mat;
+            renderers.Add(renderer);
         }
 
         // Bottom boards, blocks and stringers.
@@ -958,7 +958,7 @@ internal static class PalletFactory
         }
         // With no usable mesh the result is centred at the origin with the pallet's footprint and
         // no height, so baseY becomes 0.
-        return bounds ?? new Bounds(new Vector3(0, 0, 0), new Vector3(PalletWidth, 0, PalletDepth));
+        return bounds ?? new Bounds(Vector3.zero, new Vector3(PalletWidth, 0, PalletDepth));
     }
 
     private static IEnumerable<Vector3> Corners(Bounds b)
