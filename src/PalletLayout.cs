@@ -147,9 +147,8 @@ namespace PalletDisplay
 
         private static Vector3 ProductSize(ProductSO product)
         {
-            var result = Vector3.zero;
             var prefab = product.ProductPrefab;
-            if (prefab == null) return result;
+            if (prefab == null) return Vector3.zero;
 
             // Measure the prefab's meshes in its root space, then apply the storage
             // rotation and scale.
@@ -173,9 +172,9 @@ namespace PalletDisplay
                     else { var b = bounds.Value; b.Encapsulate(rootSpace); bounds = b; }
                 }
             }
-            if (bounds == null) return result;
+            if (bounds == null) return Vector3.zero;
 
-            result = bounds.Value.size;
+            var result = bounds.Value.size;
             var layout = product.GridLayoutInStorage;
             // A storage yaw near 90 or 270 degrees (Repeat folds 270 to 90) turns the model a
             // quarter turn, so width and depth swap.
@@ -220,14 +219,7 @@ namespace PalletDisplay
         public string PrefabName => Key + "_1default";
         public bool IsReady => SO != null && Template != null;
 
-        public static IEnumerable<PalletVariant> Ready
-        {
-            get
-            {
-                var ready = All.Where(v => v.IsReady);
-                return ready;
-            }
-        }
+        public static IEnumerable<PalletVariant> Ready => All.Where(v => v.IsReady);
 
         public static PalletVariant ById(int id) => All.FirstOrDefault(v => v.IsReady && v.Id == id);
 
