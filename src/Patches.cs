@@ -98,7 +98,7 @@ namespace PalletDisplay
         [HarmonyPatch]
         private static class TransformCalculator_GetPosition
         {
-            private static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods()
+            private static IEnumerable<MethodBase> TargetMethods()
             {
                 yield return AccessTools.Method(typeof(DefaultTransformCalculator), "GetPosition");
             }
@@ -138,7 +138,7 @@ namespace PalletDisplay
             /// Every non-generic overload with a listed name is patched; generic methods are left
             /// out because Harmony cannot patch open generics.
             /// </summary>
-            private static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods() =>
+            private static IEnumerable<MethodBase> TargetMethods() =>
                 AccessTools.GetDeclaredMethods(typeof(DisplaySlot)).Where(m => Names.Contains(m.Name) && !m.IsGenericMethod);
 
             /// <summary>
@@ -251,9 +251,9 @@ namespace PalletDisplay
             try
             {
                 if (!PalletLayout.IsPalletSlot(slot)) return;
-                var iconGo = slot.transform.Find("PalletLabelIcon");
-                if (iconGo == null) return;
-                var renderer = iconGo.GetComponent<Renderer>();
+                var icon = slot.transform.Find(PalletFactory.IconObjectName);
+                if (icon == null) return;
+                var renderer = icon.GetComponent<Renderer>();
                 ProductSO product = null;
                 if (slot.HasProduct) product = slot.PeekProductSO();
                 else if (slot.Data != null && slot.Data.HasLabel && s_IDManager != null)
@@ -277,7 +277,7 @@ namespace PalletDisplay
                 nameof(DisplaySlot.ClearProductData), nameof(DisplaySlot.ResetSlot), nameof(DisplaySlot.ToggleProductType)
             ];
 
-            private static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods() =>
+            private static IEnumerable<MethodBase> TargetMethods() =>
                 AccessTools.GetDeclaredMethods(typeof(DisplaySlot)).Where(m => Names.Contains(m.Name) && !m.IsGenericMethod);
 
             private static void Postfix(DisplaySlot __instance) => RefreshIcon(__instance);
@@ -286,7 +286,7 @@ namespace PalletDisplay
         [HarmonyPatch]
         private static class Label_RefreshIcon
         {
-            private static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods() =>
+            private static IEnumerable<MethodBase> TargetMethods() =>
                 AccessTools.GetDeclaredMethods(typeof(Label)).Where(m =>
                     m.Name is nameof(Label.SetProductIcon) or nameof(Label.ClearLabel) or nameof(Label.DisableTag) or nameof(Label.DisplaySetup));
 
@@ -307,7 +307,7 @@ namespace PalletDisplay
             /// Matched by name and includes the localisation refresh, so a language change
             /// reapplies the preset name over the game's.
             /// </summary>
-            private static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods() =>
+            private static IEnumerable<MethodBase> TargetMethods() =>
                 AccessTools.GetDeclaredMethods(typeof(FurnitureSalesItem)).Where(m =>
                     m.Name is "Setup" or "ReSetup" or "UpdateLocalizeText" or "Start");
 
@@ -327,7 +327,7 @@ namespace PalletDisplay
         [HarmonyPatch]
         private static class FurnitureBox_Icon
         {
-            private static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods() =>
+            private static IEnumerable<MethodBase> TargetMethods() =>
                 AccessTools.GetDeclaredMethods(typeof(FurnitureBox)).Where(m =>
                     m.Name is nameof(FurnitureBox.Setup) or nameof(FurnitureBox.SetupDisplay) or nameof(FurnitureBox.Start) or nameof(FurnitureBox.OnEnable));
 
