@@ -8,7 +8,6 @@
  * logs a decision only when its outcome changes.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -16,7 +15,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
-using BepInEx.Unity.IL2CPP.Utils;
 using HarmonyLib;
 using UnityEngine;
 
@@ -206,7 +204,7 @@ namespace PalletDisplay
             private static IEnumerable<MethodBase> TargetMethods()
             {
                 foreach (var (owner, prefix, getter) in Targets())
-                    foreach (var type in owner.GetNestedTypes(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
+                    foreach (var type in owner.GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic)
                                               .Where(n => n.Name.StartsWith(prefix)))
                     {
                         var method = AccessTools.Method(type, "MoveNext");
@@ -314,7 +312,7 @@ namespace PalletDisplay
             /// GetDisplaySlotsRequiredRefill(42) gets every pallet slot in the scene that has room
             /// and holds or is labeled with product 42.
             /// </summary>
-            private static void Postfix(System.Reflection.MethodBase __originalMethod, object[] __args,
+            private static void Postfix(MethodBase __originalMethod, object[] __args,
                                         ref Il2CppSystem.Collections.Generic.List<DisplaySlot> __result)
             {
                 if (!PalletFactory.IsReady) return;
@@ -428,13 +426,12 @@ namespace PalletDisplay
         {
             if (!Plugin.DebugLogging.Value || slot == null || !PalletLayout.IsPalletSlot(slot))
                 return;
-            string name = slot.name;
             string key = what + "|" + slot.Pointer;
             string text = $"{result} (count {slot.ProductCount}, data {slot.Data?.FirstItemCount}, product {slot.ProductID}, label {slot.Data?.HasLabel}/{slot.Data?.FirstItemID})";
             if (s_LastTrace.TryGetValue(key, out var last) && last == text)
                 return;
             s_LastTrace[key] = text;
-            Plugin.Log.LogInfo($"[trace] {what} {name}: {text}");
+            Plugin.Log.LogInfo($"[trace] {what} {slot.name}: {text}");
         }
 
         /// <summary>Raises the product's layout count to the pallet capacity; End restores it.</summary>

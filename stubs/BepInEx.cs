@@ -46,12 +46,6 @@ namespace BepInEx.Unity.IL2CPP
     }
 }
 
-namespace BepInEx.Unity.IL2CPP.Utils
-{
-    /// <summary>The plug-in imports this namespace and uses nothing of it.</summary>
-    internal static class Namespace { }
-}
-
 namespace BepInEx.Logging
 {
     public class ManualLogSource
